@@ -74,10 +74,8 @@ namespace CodeWithMeDownloader
                 }
 
                 var valueBytes = new List<byte>();
-                // This reads past the end of the file, throwing IndexOutOfRangeException, if the
-                // value has no zero terminator and the file ends within maxLength bytes of the
-                // tag.
-                for (var k = i + tagAsBytes.Length; k < i + tagAsBytes.Length + maxLength; k++)
+                // The end of the file ends the value as a zero byte does.
+                for (var k = i + tagAsBytes.Length; k < i + tagAsBytes.Length + maxLength && k < bytes.Length; k++)
                 {
                     var b = bytes[k];
                     if (b == 0)

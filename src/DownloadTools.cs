@@ -50,9 +50,8 @@ namespace CodeWithMeDownloader
                 using (var contentStream = await response.Content.ReadAsStreamAsync())
                 using (var fileStream = new FileStream(destinationFile, FileMode.CreateNew, FileAccess.Write, FileShare.None, buffer.Length))
                 {
-                    // This is an int, so a body over 2 GB would overflow the count and fail the
-                    // length check.
-                    var totalRead = 0;
+                    // A long, so a body over 2 GB does not overflow the count.
+                    var totalRead = 0L;
                     while (true)
                     {
                         var read = await contentStream.ReadAsync(buffer, 0, buffer.Length);
@@ -104,9 +103,8 @@ namespace CodeWithMeDownloader
             onStartChecksumVerifying();
 
             var actualChecksum = GetFileChecksum(tmpDestinationFile);
-            // This is an ordinal comparison against lowercase hex, so a stamped checksum in
-            // uppercase would never match.
-            if (sha256Checksum != actualChecksum)
+            // Hex digits compare ignoring case, so a checksum stamped in uppercase matches too.
+            if (!string.Equals(sha256Checksum, actualChecksum, StringComparison.OrdinalIgnoreCase))
             {
                 throw new IOException(
                     $"Checksum mismatch for {uriString}" +
