@@ -86,7 +86,8 @@ namespace CodeWithMeDownloader
                 }
                 var result = Encoding.UTF8.GetString(valueBytes.ToArray());
 
-                Log.Information($"ExtractTagValue {tag} -> {result}");
+                // The one-time token is a secret, so only the other values reach the log.
+                Log.Information($"ExtractTagValue {tag} -> {(tag == "[one-time-token]" ? "(hidden)" : result)}");
                 return result;
             }
 

@@ -191,7 +191,7 @@ namespace CodeWithMeDownloader
           WorkingDirectory = binDirectory,
         };
 
-        Log.Information($"Starting '{startInfo.FileName}' arguments '{startInfo.Arguments}'" +
+        Log.Information($"Starting '{startInfo.FileName}' arguments '{startInfo.Arguments.Replace($"--one-time-token={oneTimeSessionToken}", "--one-time-token=(hidden)")}'" +
                         $" working directory {startInfo.WorkingDirectory} " +
                         $"shellExecute {startInfo.UseShellExecute}");
 
