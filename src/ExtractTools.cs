@@ -128,11 +128,12 @@ namespace CodeWithMeDownloader
             return false;
         }
 
-        public static void WriteManifest(string destination)
+        public static void WriteManifest(string destination, Func<string, bool> skipFileFunc)
         {
             // This must use the same exclusion as IsUpToDate, or a fresh extraction would never be
             // seen as up to date.
-            var fileManifest = FileUtils.MakeFilesManifest(destination, file => Path.GetFileName(file) == ManifestFileName);
+            var fileManifest = FileUtils.MakeFilesManifest(destination, file => Path.GetFileName(file) == ManifestFileName
+                                                                                || skipFileFunc(file));
             File.WriteAllText(Path.Combine(destination, ManifestFileName),
                 fileManifest, Encoding.UTF8);
         }
@@ -140,7 +141,8 @@ namespace CodeWithMeDownloader
         public static async Task DownloadAndChecksumAndExtractAsync(
             string url, string sha256Checksum, string destination,
             Action checksumVerifierTracker,
-            Func<IProgressTracker> downloadTracker, Func<IProgressTracker> extractTracker)
+            Func<IProgressTracker> downloadTracker, Func<IProgressTracker> extractTracker,
+            Func<string, bool> skipFileFunc)
         {
             // GetTempFileName creates an empty file. DownloadFileAndVerifyChecksumAsync then
             // replaces it with the verified download.
@@ -191,7 +193,7 @@ namespace CodeWithMeDownloader
                 }
 
                 // The manifest is written last; its presence marks the extraction as complete.
-                WriteManifest(destination);
+                WriteManifest(destination, skipFileFunc);
                 Log.Information($"Wrote manifest to {manifestFile}:\n" + File.ReadAllText(manifestFile, Encoding.UTF8));
             }
             finally

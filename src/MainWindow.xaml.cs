@@ -139,7 +139,7 @@ namespace CodeWithMeDownloader
         // current.
         if (!clientFolderUpToDate.IsUpToDate || args.Contains("/clean"))
         {
-          await DownloadFileAndUnzip(intelliJClientUrl, intelliJClientSha256Checksum, clientFolderUpToDate.SafeDestination, intelliJClientDirName);
+          await DownloadFileAndUnzip(intelliJClientUrl, intelliJClientSha256Checksum, clientFolderUpToDate.SafeDestination, intelliJClientDirName, skipFilePredicate);
         }
 
         // Runs even when nothing was downloaded, refreshing the folder's write time and failing
@@ -152,7 +152,7 @@ namespace CodeWithMeDownloader
           var jreFolderUpToDate = ExtractTools.GetSafeDirectoryToExtractOrUpToDate(jreFolder, _ => false);
           if (!jreFolderUpToDate.IsUpToDate)
           {
-            await DownloadFileAndUnzip(jreUrl, jreSha256Checksum, jreFolderUpToDate.SafeDestination, "JetBrains Runtime: " + jreDirName);
+            await DownloadFileAndUnzip(jreUrl, jreSha256Checksum, jreFolderUpToDate.SafeDestination, "JetBrains Runtime: " + jreDirName, _ => false);
           }
 
           FileUtils.TouchDirectory(jreFolderUpToDate.SafeDestination);
@@ -217,7 +217,7 @@ namespace CodeWithMeDownloader
     /// Makes the window visible on the first download. The verification callback switches the bar
     /// to indeterminate while the checksum is checked.
     /// </summary>
-    private async Task DownloadFileAndUnzip(string url, string sha256Checksum, string destination, string name)
+    private async Task DownloadFileAndUnzip(string url, string sha256Checksum, string destination, string name, Func<string, bool> skipFileFunc)
     {
       InvokeLater(() =>
       {
@@ -233,7 +233,8 @@ namespace CodeWithMeDownloader
           StatusLabel.Content = $"Verifying {name}...";
         }),
         () => new DownloadProgressTracker(name, this),
-        () => new ExtractProgressTracker(name, this));
+        () => new ExtractProgressTracker(name, this),
+        skipFileFunc);
     }
 
     /// <summary>

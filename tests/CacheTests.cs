@@ -65,10 +65,11 @@ namespace CodeWithMeDownloader.Tests
       return memory.ToArray();
     }
 
-    private Task Download(string url, string sha256Checksum, string destination)
+    private Task Download(string url, string sha256Checksum, string destination, Func<string, bool> skipFileFunc = null)
     {
       return ExtractTools.DownloadAndChecksumAndExtractAsync(url, sha256Checksum, destination,
-        () => _verifications++, () => new NullProgressTracker(), () => new NullProgressTracker());
+        () => _verifications++, () => new NullProgressTracker(), () => new NullProgressTracker(),
+        skipFileFunc ?? (_ => false));
     }
 
     private async Task<string> DownloadClient()
@@ -100,6 +101,18 @@ namespace CodeWithMeDownloader.Tests
       Assert.True(second.IsUpToDate);
       Assert.Equal(1, _server.Requests);
       FileUtils.TouchDirectory(folder);
+    }
+
+    [Fact]
+    public async Task ClientWithItsOwnRuntimeFolderIsReusedWhenMainWindowSkipsIt()
+    {
+      Func<string, bool> skipRuntime = file => Path.GetFileName(file) == "jbr";
+      var zip = MakeArchive(false, "bin/client64.exe", "jbr/bin/java.exe");
+      var folder = Path.Combine(_temp, "client-wlauncher");
+
+      await Download(_server.Add("client.zip", zip), FileUtils.Sha256Hex(zip), folder, skipRuntime);
+
+      Assert.True(ExtractTools.GetSafeDirectoryToExtractOrUpToDate(folder, skipRuntime).IsUpToDate);
     }
 
     [Fact]
