@@ -241,7 +241,7 @@ namespace CodeWithMeDownloader
                 var assemblyRawBytes = (int)stream.Length;
                 var assemblyData = new byte[assemblyRawBytes];
                 int read = 0, bytesRead;
-                while (read < assemblyRawBytes && (bytesRead = stream.Read(assemblyData, read, assemblyRawBytes)) > 0)
+                while (read < assemblyRawBytes && (bytesRead = stream.Read(assemblyData, read, assemblyRawBytes - read)) > 0)
                 {
                     read += bytesRead;
                     if (read > assemblyRawBytes)
