@@ -47,9 +47,9 @@ namespace CodeWithMeDownloader
                 Log.Information("No value found for key: '" + rawValue.Key + "'");
             }
 
-            string tempFolder = DefaultBaseDownloadFolder();
-            Log.Information($"Registry value for downloadDestination is not found. Using default one '{tempFolder}'");
-            return tempFolder;
+            string defaultFolder = DefaultBaseDownloadFolder();
+            Log.Information($"Registry value for downloadDestination is not found. Using default one '{defaultFolder}'");
+            return defaultFolder;
         }
 
         public static string DefaultBaseDownloadFolder()

@@ -33,7 +33,7 @@ namespace CodeWithMeDownloader
         {
             // The PID plus the UTC file time makes the rename target unique, so moving a stale
             // folder aside never collides with another run.
-            string _suffix = "." + Process.GetCurrentProcess().Id + "." + DateTime.UtcNow.ToFileTimeUtc();
+            string suffix = "." + Process.GetCurrentProcess().Id + "." + DateTime.UtcNow.ToFileTimeUtc();
             // Tries the base name and then "-2" through "-99". A folder that is locked, for
             // example by a running client, is skipped, not deleted.
             for (int i = 1; i < 100; ++i)
@@ -51,7 +51,7 @@ namespace CodeWithMeDownloader
                     return new IsUpDateResult(destination, isUpToDate: false);
                 }
 
-                var tempName = destination + _suffix;
+                var tempName = destination + suffix;
                 try
                 {
                     // The folder is renamed before it is deleted, so the name is free at once even

@@ -190,16 +190,16 @@ namespace CodeWithMeDownloader
                 // Either value may be missing, giving null, and then it is skipped; any registry
                 // access error is swallowed so system info never blocks startup.
                 var osbuild = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuild", null)?.ToString();
-                var majorMinor = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "UBR", null)?.ToString();
+                var updateBuildRevision = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "UBR", null)?.ToString();
 
                 if (!string.IsNullOrEmpty(osbuild))
                 {
                     osVersion += $" build {osbuild}";
-                    if (!string.IsNullOrEmpty(majorMinor))
+                    if (!string.IsNullOrEmpty(updateBuildRevision))
                     {
                         // UBR is the update revision and gets appended as ".N", for example "build
                         // 19045.3803".
-                        osVersion += "." + majorMinor;
+                        osVersion += "." + updateBuildRevision;
                     }
                 }
             }
@@ -238,13 +238,13 @@ namespace CodeWithMeDownloader
                 }
 
                 // The cast to int limits embedded assemblies to under 2 GB.
-                var assemblyRawBytes = (int)stream.Length;
-                var assemblyData = new byte[assemblyRawBytes];
+                var assemblyLength = (int)stream.Length;
+                var assemblyData = new byte[assemblyLength];
                 int read = 0, bytesRead;
-                while (read < assemblyRawBytes && (bytesRead = stream.Read(assemblyData, read, assemblyRawBytes - read)) > 0)
+                while (read < assemblyLength && (bytesRead = stream.Read(assemblyData, read, assemblyLength - read)) > 0)
                 {
                     read += bytesRead;
-                    if (read > assemblyRawBytes)
+                    if (read > assemblyLength)
                     {
                         throw new InvalidOperationException("Assembly stream got longer unexpectedly");
                     };
