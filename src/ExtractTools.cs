@@ -140,7 +140,7 @@ namespace CodeWithMeDownloader
 
         public static async Task DownloadAndChecksumAndExtractAsync(
             string url, string sha256Checksum, string destination,
-            Action checksumVerifierTracker,
+            Action onStartChecksumVerifying,
             Func<IProgressTracker> downloadTracker, Func<IProgressTracker> extractTracker,
             Func<string, bool> skipFileFunc)
         {
@@ -150,7 +150,7 @@ namespace CodeWithMeDownloader
             try
             {
                 await DownloadTools.DownloadFileAndVerifyChecksumAsync(url, sha256Checksum, tempFile,
-                    downloadTracker, checksumVerifierTracker);
+                    downloadTracker, onStartChecksumVerifying);
 
                 if (Directory.Exists(destination))
                 {
