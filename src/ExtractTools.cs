@@ -114,7 +114,7 @@ namespace CodeWithMeDownloader
             // These set differences only feed the verbose log; the outcome was already decided by
             // the exact string comparison.
             var expectedPaths = new HashSet<string>(expectedManifest.Split('\n').Select(x => x.Trim()).Where(x => !string.IsNullOrEmpty(x)));
-            var actualPaths = new HashSet<string>(actualManifest.Split('\n').Select(x => x.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList());
+            var actualPaths = new HashSet<string>(actualManifest.Split('\n').Select(x => x.Trim()).Where(x => !string.IsNullOrEmpty(x)));
 
             foreach (var line in expectedPaths.Except(actualPaths))
             {

@@ -247,7 +247,7 @@ namespace CodeWithMeDownloader
                     if (read > assemblyLength)
                     {
                         throw new InvalidOperationException("Assembly stream got longer unexpectedly");
-                    };
+                    }
                 }
                 // A stream that ends early would otherwise give a truncated image to
                 // Assembly.Load.
